@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using ClassLibrary1;
 using Windows.Services.Store;
 using Xunit;
 
