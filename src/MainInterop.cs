@@ -46,7 +46,7 @@ namespace ClassLibrary1
                     // complete, so the else branch cannot be reached.
                     if (task.IsCompleted)
                     {
-                        callback("C# app product request completed: " + (task.Result.Product)?.ToString(), false);
+                        callback("C# app product request completed: " + task.Result.Product?.ToString(), false);
                         return task.Result;
                     }
                     else
@@ -192,7 +192,7 @@ namespace ClassLibrary1
                         }
                     }
                     
-                    jsonresponse += "" + "{" +
+                    jsonresponse += "{" +
                         "\"license_active\":\"" + storeHasLicensedAddOn.ToString() + "\", " +
                         "\"license_is_trial\":\"" + appLicense.IsTrial.ToString() + "\", " +
                         "\"license_exp_date\":\"" + appLicense.ExpirationDate.ToString() +
