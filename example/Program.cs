@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using ClassLibrary1;
 using Windows.Services.Store;
 
@@ -76,16 +77,31 @@ namespace Example
             replies.Add(hasData);
         }
 
-        // Runs a job, then waits for its final callback, or for its first when it sends no final one.
+        // Runs a job, then waits for its final callback, or for its first when it sends no final one,
+        // and for an async job to return, so that Mono does not abort it inside the library at exit.
         private static void Run(Action job, bool untilFinal)
         {
             while (replies.TryTake(out _))
             {
             }
+            var context = new JobContext();
+            SynchronizationContext.SetSynchronizationContext(context);
             job();
+            SynchronizationContext.SetSynchronizationContext(null);
             while (!replies.Take() && untilFinal)
             {
             }
+            context.Returned.Wait();
+        }
+
+        // An async void method reports its start and its return to the context it was called in.
+        private sealed class JobContext : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Returned = new ManualResetEventSlim(true);
+
+            public override void OperationStarted() => Returned.Reset();
+
+            public override void OperationCompleted() => Returned.Set();
         }
 
         private static int Usage()
